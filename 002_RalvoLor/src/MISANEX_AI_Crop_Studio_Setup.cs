@@ -868,6 +868,10 @@ namespace RalvoLor
         }
     }
 
+    public sealed class RemovalActionState
+    {
+    }
+
     public sealed class ReplacementSession
     {
         string scope = string.Empty;
