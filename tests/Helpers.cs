@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
@@ -28,8 +27,7 @@ static class Helpers
             var sums = new StringBuilder();
             foreach (var file in listed ?? files)
             {
-                byte[] hash = SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(file.Value));
-                sums.Append(BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant() + "  " + file.Key + "\n");
+                sums.Append(Core.Hash(new MemoryStream(Encoding.UTF8.GetBytes(file.Value))) + "  " + file.Key + "\n");
             }
             files = new Dictionary<string, string>(files) { { "SHA256SUMS.txt", sums.ToString() } };
             foreach (var file in files)
