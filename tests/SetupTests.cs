@@ -45,7 +45,7 @@ public class SetupTests
             { older, Helpers.Record("Maha Marathi Typing", "1.4.0", 1) } });
         // The test plays the person in Chrome, doing a little later what each report asks.
         var removed = new Dictionary<string, object>();
-        var added = new Dictionary<string, object> { { loaded, new { location = 4, path = target, state = 1 } } };
+        var added = new Dictionary<string, object> { { loaded, Helpers.Record("", "", 4, target) } };
         Action<int, string> person = (percent, message) =>
         {
             if (percent > 40 && percent < 95)
