@@ -1,9 +1,4 @@
 using System.Collections.Generic;
-using System.IO.Compression;
-using System.Security;
-using System.Security.Cryptography;
-using System.Windows.Forms;
-using System.Web.Script.Serialization;
 
 namespace RalvoLor {
   /// <summary>

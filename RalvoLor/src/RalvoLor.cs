@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
-using System.Security;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Windows.Forms;
 
