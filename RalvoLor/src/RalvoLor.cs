@@ -73,8 +73,8 @@ namespace RalvoLor {
       AddText(sidebar, "WINDOWS SETUP · 1.5.82", 28, 199, 185, 24, 8.5F, Color.FromArgb(170, 193, 235), false);
       string[] stepNames = new string[] { "01   Prepare files", "02   Replace old copies", "03   Load and verify", "04   Open activation" };
       for (int i = 0; i < stepNames.Length; i++) steps.Add(AddText(sidebar, stepNames[i], 26, 288 + i * 48, 194, 34, 10F, Color.FromArgb(159, 179, 214), i == 0));
-      Label channel = AddText(sidebar, "TYPE  ·  LEARN  ·  PRINT\nMarathi v1.5.82", 28, 595, 185, 45, 9F, Color.FromArgb(170, 193, 235), false);
-      channel.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
+      Label tagline = AddText(sidebar, "TYPE  ·  LEARN  ·  PRINT\nMarathi v1.5.82", 28, 595, 185, 45, 9F, Color.FromArgb(170, 193, 235), false);
+      tagline.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
 
       content.SetBounds(234, 0, 746, 596);
       content.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
@@ -144,7 +144,7 @@ namespace RalvoLor {
       List<string> names = new List<string>(); names.Add(profile); names.Add("Default");
       // A missing or unreadable user data folder leaves just these two entries.
       try { names.AddRange(Directory.EnumerateDirectories(ChromeData.UserData).Select(Path.GetFileName).Where(ChromeData.ValidProfile)); } catch { }
-      profiles.Items.AddRange(names.Distinct().Cast<object>().ToArray()); profiles.SelectedItem=profile;
+      profiles.Items.AddRange(names.Distinct().ToArray()); profiles.SelectedItem=profile;
       ChooseMode("Automatic");
       Shown += delegate {
         Rectangle area = Screen.FromControl(this).WorkingArea;
@@ -241,7 +241,7 @@ namespace RalvoLor {
       catch(Exception ex) { status.Text="Check the folder"; detail.Text=ex.Message; return; }
       folder.Text=chosen;
       profile=profiles.SelectedItem as string ?? "Default";
-      bool auto=assist.Checked; bool cleanup=remove.Checked;
+      bool auto=assist.Checked; bool replace=remove.Checked;
       // Assisted setup needs Chrome, so the run is refused before anything is extracted.
       if(auto && String.IsNullOrEmpty(chrome)) { status.Text="Google Chrome was not found"; detail.Text="Open Chrome once, then restart setup; or uncheck automatic assistance to prepare files only."; return; }
       // Resetting the last report means the first report of a new run is never dropped as a
@@ -261,7 +261,7 @@ namespace RalvoLor {
               // Set before recording the location, so a failure to remember it still leaves the
               // files counted as ready.
               filesReady=true;
-              try { Core.Remember(result,mode); } catch(Exception ignored) { WriteLog("Could not record the location: " + ignored.Message); }
+              try { Core.Remember(result,mode); } catch(Exception ex) { WriteLog("Could not record the location: " + ex.Message); }
               WriteLog("Files ready: " + result.Target);
               if(result.Backup!=String.Empty) WriteLog("Backup: " + result.Backup);
             }
@@ -274,8 +274,8 @@ namespace RalvoLor {
           }
           // A stop requested during extraction takes effect here, before Chrome is touched.
           cancellation.Token.ThrowIfCancellationRequested();
-          ChromeAssistant assistant=new ChromeAssistant(chrome,profile,chosen, Report,cancellation.Token, delegate(string line){WriteLog(line);}, replacement);
-          ReplacementWorkflow.Run(assistant,replacement,cleanup,cancellation.Token);
+          ChromeAssistant assistant=new ChromeAssistant(chrome,profile,chosen, Report,cancellation.Token, WriteLog, replacement);
+          ReplacementWorkflow.Run(assistant,replacement,replace,cancellation.Token);
           Report(100,"Extension installed · sign in to activate");
           Ui(delegate { finished=true; headline.Text="Your typing is ready"; subhead.Text="Chrome has confirmed the extension at the selected folder."; detail.Text="MISANEX login was opened. Sign in with your account to check premium activation. Keep the extension folder in place."; primary.Text="Finish"; });
         } catch(OperationCanceledException) {
