@@ -743,10 +743,7 @@ namespace RalvoLor
         static readonly string[] Names =
         {
             "maha marathi hybrid typing", "maha marathi typing",
-            "maha marathi typing", "maha marathi typing",
-            "marathi typing", "marathi hybrid", "marathi typing",
-            "maha marathi hybrid typing", "marathi typing", "marathi typing",
-            "maha marathi typing", "maha marathi hybrid typing"
+            "marathi typing", "marathi hybrid"
         };
 
         static string Normalize(string name)
