@@ -77,11 +77,11 @@ namespace RalvoLor {
    return output;
   }
   public static List<ExtensionRecord> Records(string profile) {
-   bool unused;
-   var values = ReadRecords(profile, out unused);
+   bool complete;
+   var values = ReadRecords(profile, out complete);
    // Records are returned only when both readable files parsed without error. Otherwise the list
    // is empty.
-   return unused ? values : new List<ExtensionRecord>();
+   return complete ? values : new List<ExtensionRecord>();
   }
   public static List<ExtensionRecord> ReadRecords(string profile, out bool complete) {
    // Only "Default" or "Profile N" are accepted, so the name cannot leave the User Data folder.
@@ -195,7 +195,7 @@ namespace RalvoLor {
   public static InstallResult Install(Stream package, string target, string mode, string saved, Action<int,string> progress, System.Threading.CancellationToken cancel, Action<string,string> move = null) {
    target = NormalizeTarget(target); ValidateMode(target, mode, saved);
    string parent = Path.GetDirectoryName(target); Directory.CreateDirectory(parent);
-   string stage = Path.Combine(parent, "MISANEX-stage-" + Guid.NewGuid().ToString("N").Substring(0,10)), backup = string.Empty; bool complete = false;
+   string stage = Path.Combine(parent, "MISANEX-stage-" + Guid.NewGuid().ToString("N").Substring(0,10)), backup = string.Empty; bool promoted = false;
    Directory.CreateDirectory(stage);
    if (move == null) move = Directory.Move;
    try {
@@ -207,13 +207,13 @@ namespace RalvoLor {
     // fails, the backup is moved back. The staging folder shares the target's parent, so both
     // moves stay on one volume.
     if (Directory.Exists(target)) { backup = Path.Combine(parent, "MISANEX-backup-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N").Substring(0,4)); move(target, backup); }
-    try { move(stage, target); complete = true; }
+    try { move(stage, target); promoted = true; }
     catch {
      if (backup != string.Empty) { try { move(backup,target); } catch { throw new IOException("Could not finish or restore the old folder. Your backup is safe at: " + backup); } }
      throw new IOException(backup != string.Empty ? "Could not replace the folder. The previous folder was restored. Close Crop Studio tabs and try again." : "Could not move the prepared files into the destination. Check folder permissions and try again.");
     }
     return new InstallResult { Target = target, Backup = backup };
-   } finally { if (!complete && Directory.Exists(stage)) { try { Directory.Delete(stage,true); } catch {} } }
+   } finally { if (!promoted && Directory.Exists(stage)) { try { Directory.Delete(stage,true); } catch {} } }
   }
   public static void Remember(InstallResult r, string mode) {
    // Portable installs leave no registry record, so SavedTarget does not point to them.
