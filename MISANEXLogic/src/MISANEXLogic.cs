@@ -17,7 +17,7 @@ namespace RalvoLor {
   public const string LoadedStatus = "Studio 5.1 · Extension 1.12.8 · Crop, verify and print";
   public static string Home { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MISANEX", "AI-Crop-Studio"); } }
   public static string DefaultTarget { get { return Path.Combine(Home, "extension"); } }
-  public static string LogFile { get { return Path.Combine(Home, "setup-1.12.8.log"); } }
+  public static string LogFile { get { return Path.Combine(Home, "setup-" + Version + ".log"); } }
   public static string SavedTarget() {
    // Any registry failure or blank value falls back to the default folder.
    try { using (var key = Registry.CurrentUser.OpenSubKey(RegistryPath)) { string v = key == null ? null : key.GetValue("InstallDir") as string; if (!string.IsNullOrWhiteSpace(v)) return v; } } catch {}
@@ -28,7 +28,7 @@ namespace RalvoLor {
   /// <summary>
   /// A top-level value that is not an object yields an empty map, never null.
   /// </summary>
-  public static Dictionary<string, object> Parse(string text) { var s = new JavaScriptSerializer(); s.MaxJsonLength = 33554432; s.RecursionLimit = 120; return s.DeserializeObject(text) as Dictionary<string, object> ?? new Dictionary<string, object>(); }
+  public static Dictionary<string, object> Parse(string text) { var s = new JavaScriptSerializer(); s.MaxJsonLength = 32 * 1024 * 1024; s.RecursionLimit = 120; return s.DeserializeObject(text) as Dictionary<string, object> ?? new Dictionary<string, object>(); }
   /// <summary>
   /// Missing keys and non-object values both give an empty map.
   /// </summary>
@@ -102,7 +102,7 @@ namespace RalvoLor {
    foreach (var hive in new[] {RegistryHive.CurrentUser, RegistryHive.LocalMachine}) foreach (var view in new[] {RegistryView.Registry64, RegistryView.Registry32}) {
     // HKCU is tried before HKLM, and the 64-bit view before the 32-bit one. A registered path is
     // used only if the file exists.
-    try { using (var h = RegistryKey.OpenBaseKey(hive, view)) using (var k = h.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\App Paths\chrome.exe")) { object v = k == null ? null : k.GetValue(string.Empty); string p = v as string; if (!string.IsNullOrEmpty(p) && File.Exists(p)) return p; } } catch {} }
+    try { using (var h = RegistryKey.OpenBaseKey(hive, view)) using (var k = h.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\App Paths\chrome.exe")) { string p = k == null ? null : k.GetValue(string.Empty) as string; if (!string.IsNullOrEmpty(p) && File.Exists(p)) return p; } } catch {} }
    foreach (var root in new[] {Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolder.ProgramFiles, Environment.SpecialFolder.ProgramFilesX86}) {
     string path = Path.Combine(Environment.GetFolderPath(root), "Google", "Chrome", "Application", "chrome.exe"); if (File.Exists(path)) return path;
    }
